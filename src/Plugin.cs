@@ -8,6 +8,7 @@ using System;
 using BepInEx;
 using BepInEx.Logging;
 using CommonAPI;
+using CommonAPI.Systems;
 using HarmonyLib;
 using xiaoye97;
 
@@ -72,6 +73,6 @@ namespace StationTeleport
             }
         }
 
-        private void OnDestroy() { try { if (_harmony != null) _harmony.UnpatchSelf(); } catch { } }
+        private void OnDestroy() { try { if (_harmony != null) _harmony.UnpatchAll(_harmony.Id); } catch { } }
     }
 }
