@@ -44,7 +44,7 @@ namespace StationTeleport.Example
             GameMain.data.ArriveStar(Sol);
             GameMain.universeSimulator.SetLocalStar(Sol);
             Home.Load();
-            Step(6);
+            while (!Home.loaded) Step(1);
             GameMain.data.ArrivePlanet(Home);
             Player.transform.localPosition = new Vector3(0, 201, 0);
             Player.uPosition = Home.uPosition + (VectorLF3)Player.transform.localPosition;
