@@ -18,7 +18,8 @@ namespace StationTeleport.Tests
             Assert.True(Host.Starmap.active);
             Host.Step(90);
             Assert.Same(Host.Home, GameMain.localPlanet);
-            Assert.False(PortalRoot.activeSelf);
+            // The portal is built on its first Show, so when this test runs first there is none.
+            Assert.DoesNotContain(UIRoot.instance.GetComponentsInChildren<CanvasGroup>(true), g => g.gameObject.activeSelf);
         }
     }
 
