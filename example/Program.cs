@@ -41,11 +41,11 @@ namespace StationTeleport.Example
             Report("station list with no lens left");
 
             genesis.Instance = new ProjectGenesis.GenesisBookPlugin();
-            ProjectGenesis.Patches.FastTravelPatches.Charges = 1;
+            ProjectGenesis.Patches.FastTravelPatches.State.Charges = 1;
             _host.PressStarmap(_host.Frontier);
             _host.Step(120);
             Report("star map with the Genesis add-on (it pays)");
-            Console.WriteLine($"   add-on charges left: {ProjectGenesis.Patches.FastTravelPatches.Charges}");
+            Console.WriteLine($"   add-on charges left: {ProjectGenesis.Patches.FastTravelPatches.State.Charges}");
         }
 
         private static void Report(string what)

@@ -3,6 +3,24 @@
 // FastTravelPatches gate the trip on the add-on's unlock flag and charge one of its travel charges.
 using BepInEx;
 
+namespace StubAddOns
+{
+    /// <summary>One add-on's fast-travel state, shared by both stand-ins' FastTravelPatches.</summary>
+    public class FastTravelState
+    {
+        public bool Unlocked = true;
+        public int Charges;
+        public bool TechUnlocked(bool sandbox) => sandbox || Unlocked;
+        public bool Pay(bool sandbox)
+        {
+            if (sandbox) return true;
+            if (!Unlocked || Charges <= 0) return false;
+            Charges--;
+            return true;
+        }
+    }
+}
+
 namespace ProjectGenesis
 {
     public class GenesisBookPlugin : BaseUnityPlugin { }
@@ -12,16 +30,9 @@ namespace ProjectGenesis.Patches
 {
     public static class FastTravelPatches
     {
-        public static bool Unlocked = true;
-        public static int Charges;
-        public static bool IsFastTravelTechUnlocked(bool sandbox) => sandbox || Unlocked;
-        public static bool IsFastTravelEnabled(bool sandbox)
-        {
-            if (sandbox) return true;
-            if (!Unlocked || Charges <= 0) return false;
-            Charges--;
-            return true;
-        }
+        public static readonly StubAddOns.FastTravelState State = new StubAddOns.FastTravelState();
+        public static bool IsFastTravelTechUnlocked(bool sandbox) => State.TechUnlocked(sandbox);
+        public static bool IsFastTravelEnabled(bool sandbox) => State.Pay(sandbox);
     }
 }
 
@@ -34,15 +45,8 @@ namespace ProjectOrbitalRing.Patches.Logic
 {
     public static class FastTravelPatches
     {
-        public static bool Unlocked = true;
-        public static int Charges;
-        public static bool IsFastTravelTechUnlocked(bool sandbox) => sandbox || Unlocked;
-        public static bool IsFastTravelEnabled(bool sandbox)
-        {
-            if (sandbox) return true;
-            if (!Unlocked || Charges <= 0) return false;
-            Charges--;
-            return true;
-        }
+        public static readonly StubAddOns.FastTravelState State = new StubAddOns.FastTravelState();
+        public static bool IsFastTravelTechUnlocked(bool sandbox) => State.TechUnlocked(sandbox);
+        public static bool IsFastTravelEnabled(bool sandbox) => State.Pay(sandbox);
     }
 }

@@ -138,24 +138,24 @@ namespace StationTeleport.Tests
             Chainloader.PluginInfos["org.LoShin.GenesisBook"] = new PluginInfo { Instance = new ProjectGenesis.GenesisBookPlugin() };
             try
             {
-                Genesis.Charges = 1;
+                Genesis.State.Charges = 1;
                 Host.PressStarmap(Host.Gas);
                 Host.Step(90);
                 Assert.Same(Host.Gas, GameMain.localPlanet);
                 Assert.Equal(3, Host.Lenses);
-                Assert.Equal(0, Genesis.Charges);
+                Assert.Equal(0, Genesis.State.Charges);
 
                 Host.PressStarmap(Host.Home);
                 Host.Step(90);
                 Assert.Same(Host.Gas, GameMain.localPlanet);
 
-                Genesis.Unlocked = false;
+                Genesis.State.Unlocked = false;
                 Host.Step(1);
                 Assert.False(Host.Starmap.fastTravelButton.gameObject.activeSelf);
             }
             finally
             {
-                Genesis.Unlocked = true;
+                Genesis.State.Unlocked = true;
                 Chainloader.PluginInfos.Remove("org.LoShin.GenesisBook");
                 PluginStatic("Compat", "_detected", false);
                 PluginStatic("Compat", "_mod", 0);
