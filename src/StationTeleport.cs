@@ -48,9 +48,9 @@ namespace StationTeleport
         /// </summary>
         private static bool _consumeLens = true;
         /// <summary>
-        /// At most one star waits here to be unloaded by TickAbandon.
+        /// Stars waiting here to be unloaded by TickAbandon, the first one first.
         /// </summary>
-        private static StarData _abandonStar;
+        private static readonly List<StarData> AbandonStars = new List<StarData>();
 
         /// <summary>
         /// Ids of foreign stars being preloaded; their planet objects are kept inactive until the
@@ -319,10 +319,7 @@ namespace StationTeleport
 
             // A pending cleanup for this same star is cancelled, so TickAbandon does not unload a
             // star that is being targeted again.
-            if (_abandonStar == star)
-            {
-                _abandonStar = null;
-            }
+            AbandonStars.Remove(star);
 
             _astroId = planet.id;
             _objId = objId;
@@ -575,7 +572,12 @@ namespace StationTeleport
             }
             else
             {
-                Tip("传送失败：目标物流站不存在", true);
+                // RequireLens shows its own tip when the lens was missing.
+                if (!_consumeLens || RequireLens())
+                {
+                    Tip("传送失败：目标物流站不存在", true);
+                }
+                AbandonStar(planet.star);
             }
 
             PortalVfx.FadeOut(0.45f);
@@ -647,12 +649,15 @@ namespace StationTeleport
             {
                 return;
             }
-            _abandonStar = star;
+            if (!AbandonStars.Contains(star))
+            {
+                AbandonStars.Add(star);
+            }
         }
 
         private static void TickAbandon()
         {
-            StarData star = _abandonStar;
+            StarData star = AbandonStars.Count > 0 ? AbandonStars[0] : null;
             if (star == null)
             {
                 return;
@@ -662,7 +667,7 @@ namespace StationTeleport
                 // If the player has reached this star in the meantime, its planets are kept.
                 if (GameMain.localStar == star)
                 {
-                    _abandonStar = null;
+                    AbandonStars.Remove(star);
                     return;
                 }
                 // Unloading waits while any planet or factory of the star is still loading; the
@@ -679,7 +684,7 @@ namespace StationTeleport
                 // The id leaves the set before unloading, so the star is no longer hidden if it is
                 // loaded again later.
                 HiddenStarIds.Remove(star.id);
-                _abandonStar = null;
+                AbandonStars.Remove(star);
 
                 for (int i = 0; i < star.planetCount; i++)
                 {
@@ -697,7 +702,7 @@ namespace StationTeleport
             catch (Exception e)
             {
                 // On an exception the pending cleanup is dropped and not retried.
-                _abandonStar = null;
+                AbandonStars.Remove(star);
                 if (Plugin.Log != null)
                 {
                     Plugin.Log.LogWarning("清理预加载星系异常: " + e.Message);
@@ -717,9 +722,11 @@ namespace StationTeleport
                 return false;
             }
 
-            if (_consumeLens)
+            // The warp stops if the lens can no longer be taken, for example when it left the
+            // package during preload.
+            if (_consumeLens && !TakeLens())
             {
-                TakeLens();
+                return false;
             }
 
             GameData data = GameMain.data;
