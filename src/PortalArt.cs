@@ -131,21 +131,21 @@ namespace StationTeleport
             Texture2D tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
             tex.wrapMode = TextureWrapMode.Clamp; tex.filterMode = FilterMode.Bilinear;
             tex.hideFlags = HideFlags.HideAndDontSave; tex.name = "station-portal-art";
-            Color[] px = new Color[size * size];
+            Color[] pixels = new Color[size * size];
             // Using (size-1)/2 puts the first and last pixels exactly at -1 and +1. For size 128,
             // half is 63.5, so pixel 0 maps to -1 and pixel 127 to 1.
             float half = (size - 1) * 0.5f;
             for (int py = 0; py < size; py++)
             {
                 float ny = (py - half) / half;
-                for (int px2 = 0; px2 < size; px2++)
+                for (int px = 0; px < size; px++)
                 {
-                    float nx = (px2 - half) / half;
+                    float nx = (px - half) / half;
                     float a = Mathf.Clamp01(alphaAt(nx, ny));
-                    px[py * size + px2] = new Color(1f, 1f, 1f, a);
+                    pixels[py * size + px] = new Color(1f, 1f, 1f, a);
                 }
             }
-            tex.SetPixels(px); tex.Apply(false, false);
+            tex.SetPixels(pixels); tex.Apply(false, false);
             // The pivot is at the centre, at 100 pixels per unit, with a full-rect mesh and a
             // one-pixel border on each side.
             Sprite s = Sprite.Create(tex, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(1, 1, 1, 1));

@@ -647,14 +647,14 @@ namespace StationTeleport
 
             // Core thickness, at least 2.5: radius 155, width scale 1, p 1 and no flare give 155 *
             // 0.055 * 1.22 ≈ 10.4, and the glow is 4.4 times that, about 45.8.
-            float core7 = Mathf.Max(2.5f, radiusPx * 0.055f * widthScale * (0.72f + 0.5f * p)) * (1f + 0.55f * flare);
-            float glow7 = core7 * 4.4f;
+            float coreWidth = Mathf.Max(2.5f, radiusPx * 0.055f * widthScale * (0.72f + 0.5f * p)) * (1f + 0.55f * flare);
+            float glowWidth = coreWidth * 4.4f;
             // The texture repeats along the beam so its stripes keep a similar density: length 600
             // with radius 155 gives 600 / 131.75 ≈ 4.55 repeats, clamped to 1 to 9.
             float texScale = Mathf.Clamp(len / Mathf.Max(36f, radiusPx * 0.85f), 1f, 9f);
 
-            SetupBeamRT(glow.rectTransform, mid, ang, new Vector2(len, glow7));
-            SetupBeamRT(core.rectTransform, mid, ang, new Vector2(len, core7));
+            SetupBeamRT(glow.rectTransform, mid, ang, new Vector2(len, glowWidth));
+            SetupBeamRT(core.rectTransform, mid, ang, new Vector2(len, coreWidth));
 
             Color ac = Color.Lerp(new Color(0.22f, 0.66f, 1f, 1f), new Color(0.55f, 0.92f, 1f, 1f), p);
             glow.color = new Color(ac.r, ac.g, ac.b, Mathf.Clamp01(alpha * 0.55f));
@@ -662,8 +662,8 @@ namespace StationTeleport
             // along the beam.
             glow.uvRect = new Rect(flow, 0f, texScale, 1f);
 
-            Color core7Col = Color.Lerp(new Color(0.72f, 0.94f, 1f, 1f), Color.white, 0.35f + 0.55f * p);
-            core.color = new Color(core7Col.r, core7Col.g, core7Col.b, Mathf.Clamp01(alpha * 0.95f));
+            Color coreCol = Color.Lerp(new Color(0.72f, 0.94f, 1f, 1f), Color.white, 0.35f + 0.55f * p);
+            core.color = new Color(coreCol.r, coreCol.g, coreCol.b, Mathf.Clamp01(alpha * 0.95f));
             core.uvRect = new Rect(flow, 0f, texScale, 1f);
 
             if (muzzle != null)
