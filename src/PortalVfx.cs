@@ -536,17 +536,16 @@ namespace StationTeleport
             // Screen-point conversion needs a null camera for an overlay canvas and the canvas
             // camera otherwise.
             Camera uiCam = _canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : _canvas.worldCamera;
-            RectTransform rootRt = _rootRT;
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rootRt, sA, uiCam, out Vector2 la))
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(_rootRT, sA, uiCam, out Vector2 la))
                 return;
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rootRt, sB, uiCam, out Vector2 lb))
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(_rootRT, sB, uiCam, out Vector2 lb))
                 return;
 
             float px = Vector2.Distance(la, lb);
             // Projected sizes outside 30 to 900 units are rejected and the defaults are kept.
             if (px < 30f || px > 900f) return;
 
-            Rect rootRect = rootRt.rect;
+            Rect rootRect = _rootRT.rect;
             // Uses 1080 as the reference height when the root rect is not laid out yet.
             float refH = rootRect.height > 100f ? rootRect.height : 1080f;
             float rMin = Mathf.Min(88f, refH * 0.08f);
@@ -809,12 +808,11 @@ namespace StationTeleport
             // resolution and make elements tiny.
             var go = new GameObject("station-portal-vfx", typeof(RectTransform));
             _root = go;
-            Transform parent = canvas.transform;
             go.layer = canvas.gameObject.layer;
 
             var rt = (RectTransform)go.transform;
             _rootRT = rt;
-            rt.SetParent(parent, false);
+            rt.SetParent(canvas.transform, false);
             rt.anchorMin = Vector2.zero;
             rt.anchorMax = Vector2.one;
             rt.offsetMin = Vector2.zero;

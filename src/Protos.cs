@@ -624,7 +624,7 @@ namespace StationTeleport
                 // Pixels are copied as-is only when the image is already 80×80.
                 if (sw == size && sh == size)
                 {
-                    System.Array.Copy(src, dst, dst.Length);
+                    Array.Copy(src, dst, dst.Length);
                 }
                 else
                 {
@@ -757,7 +757,7 @@ namespace StationTeleport
             if (arr == null || target == null) return 0;
             for (int i = 0; i < arr.Length; i++)
             {
-                if ((object)arr[i] == (object)target) return i;
+                if (arr[i] == target) return i;
             }
             return 0;
         }

@@ -48,8 +48,7 @@ namespace StationTeleport
                 Image bg = go.AddComponent<Image>();
                 bg.color = new Color(0.24f, 0.6f, 0.9f, 0.8f);
                 Button button = go.AddComponent<Button>();
-                UIControlPanelStationEntry entry = __instance;
-                button.onClick.AddListener(() => StationTeleport.OnTeleportClicked(entry));
+                button.onClick.AddListener(() => StationTeleport.OnTeleportClicked(__instance));
                 Text label = UiKit.CreateText(rt, "label", 12, Color.white, TextAnchor.MiddleCenter, FontStyle.Normal);
                 label.text = "传送";
             }
