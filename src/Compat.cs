@@ -123,12 +123,12 @@ namespace StationTeleport
                 if (t == null) return false;
                 // Only a public static overload with a single bool parameter matches. The return
                 // type is not checked here; the cast happens at invoke time.
-                MethodInfo u = t.GetMethod("IsFastTravelTechUnlocked", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(bool) }, null);
-                MethodInfo e = t.GetMethod("IsFastTravelEnabled", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(bool) }, null);
+                MethodInfo techUnlocked = t.GetMethod("IsFastTravelTechUnlocked", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(bool) }, null);
+                MethodInfo travelEnabled = t.GetMethod("IsFastTravelEnabled", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(bool) }, null);
                 // A type without both methods returns false with pending false, so Detect moves on
                 // as if the add-on were absent.
-                if (u == null || e == null) { Warn($"兼容：找到 {typeName} 但缺少 IsFastTravelTechUnlocked / IsFastTravelEnabled（MOD 版本不匹配？），回退为默认透镜消耗"); return false; }
-                _isFastTravelTechUnlocked = u; _isFastTravelEnabled = e;
+                if (techUnlocked == null || travelEnabled == null) { Warn($"兼容：找到 {typeName} 但缺少 IsFastTravelTechUnlocked / IsFastTravelEnabled（MOD 版本不匹配？），回退为默认透镜消耗"); return false; }
+                _isFastTravelTechUnlocked = techUnlocked; _isFastTravelEnabled = travelEnabled;
                 return true;
             }
             catch (Exception e) { Warn($"兼容：绑定 {typeName} 失败: {e.Message}"); return false; }

@@ -598,12 +598,12 @@ namespace StationTeleport
                 return null;
             }
 
-            Texture2D atlas = null;
+            Texture2D decoded = null;
             try
             {
                 // The 2×2 size is replaced by the PNG's own dimensions when LoadImage succeeds.
-                atlas = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                if (!ImageConversion.LoadImage(atlas, bytes, false))
+                decoded = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+                if (!ImageConversion.LoadImage(decoded, bytes, false))
                 {
                     Plugin.Log.LogWarning("解码曲率聚焦透镜图标 PNG 失败");
                     return null;
@@ -617,9 +617,9 @@ namespace StationTeleport
                     filterMode = FilterMode.Bilinear,
                     hideFlags = HideFlags.HideAndDontSave,
                 };
-                Color[] src = atlas.GetPixels();
-                int sw = atlas.width;
-                int sh = atlas.height;
+                Color[] src = decoded.GetPixels();
+                int sw = decoded.width;
+                int sh = decoded.height;
                 Color[] dst = new Color[size * size];
                 // Pixels are copied as-is only when the image is already 80×80.
                 if (sw == size && sh == size)
@@ -665,7 +665,7 @@ namespace StationTeleport
             {
                 // The decode texture is destroyed on every exit path, while tex survives because
                 // the sprite refers to it.
-                if (atlas != null) UnityEngine.Object.Destroy(atlas);
+                if (decoded != null) UnityEngine.Object.Destroy(decoded);
             }
         }
 
